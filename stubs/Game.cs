@@ -301,8 +301,7 @@ public class MessageHud : MonoBehaviour
 {
     public enum MessageType
     {
-        TopLeft = 1,
-        Center = 2
+        Center
     }
 
     public static MessageHud instance;

@@ -10,12 +10,14 @@ using UnityEngine.UI;
 using Xunit;
 using Object = UnityEngine.Object;
 
+// Harmony's patches and the plug-in's static state are shared by every test.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace GalneTix.Tests
 {
     /// <summary>
     /// Each test starts the plug-in as the loader does and drives the game stand-in as the game
-    /// does. Harmony's patches and the plug-in's static state are shared, so the tests of this one
-    /// class run one at a time. The stand-in's screen puts the player panel's bottom at y = 90 on a
+    /// does. The stand-in's screen puts the player panel's bottom at y = 90 on a
     /// 1920 x 1080 canvas, 70 units a slot.
     /// </summary>
     public sealed class PluginTests : IDisposable
