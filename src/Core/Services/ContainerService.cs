@@ -59,17 +59,16 @@ namespace GalneTix.Core.Services
         internal static bool HasValidItemPositions(Container container)
         {
             Inventory inventory = container.GetInventory();
-            var size = new Vector2i(InventoryAccessor.GetWidth(inventory), InventoryAccessor.GetHeight(inventory));
+            Vector2i size = GetSize(inventory);
             return inventory.GetAllItems().TrueForAll(item => IsInside(item.m_gridPos, size));
         }
 
         internal static void InitializeSavedCapacity(Container container)
         {
             ZDO zdo = GetZdo(container);
-            Inventory inventory = container.GetInventory();
             if (!TryGetSavedSize(zdo, out _))
             {
-                SaveSize(zdo, new Vector2i(InventoryAccessor.GetWidth(inventory), InventoryAccessor.GetHeight(inventory)));
+                SaveSize(zdo, GetSize(container.GetInventory()));
             }
         }
 
@@ -93,7 +92,7 @@ namespace GalneTix.Core.Services
             }
 
             PendingShrinks.Remove(container);
-            if (InventoryAccessor.GetWidth(inventory) == target.x && InventoryAccessor.GetHeight(inventory) == target.y)
+            if (GetSize(inventory).Equals(target))
             {
                 return;
             }
@@ -169,6 +168,11 @@ namespace GalneTix.Core.Services
                 taken[free] = true;
                 item.m_gridPos = new Vector2i(free % target.x, free / target.x);
             }
+        }
+
+        private static Vector2i GetSize(Inventory inventory)
+        {
+            return new Vector2i(InventoryAccessor.GetWidth(inventory), InventoryAccessor.GetHeight(inventory));
         }
 
         private static bool IsInside(Vector2i position, Vector2i size)
