@@ -1,7 +1,6 @@
 using HarmonyLib;
 using GalneTix.Core;
 using GalneTix.Core.Services;
-using ItemDataData = ItemDrop.ItemData;
 
 namespace GalneTix.Patches
 {
@@ -14,14 +13,14 @@ namespace GalneTix.Patches
     internal static class InventoryTopFirstPatch
     {
         [HarmonyPostfix]
-        private static void Postfix(Inventory __instance, ItemDataData item, ref bool __result)
+        private static void Postfix(Inventory __instance, ItemDrop.ItemData item, ref bool __result)
         {
             if (!GalneTixConfigurationSetup.EnableTopFirstChestPlacement.Value)
             {
                 return;
             }
 
-            if (!LoadedContainerService.TryGetContainer(__instance, out Container container))
+            if (!LoadedContainerService.TryGetContainer(__instance, out _))
             {
                 return;
             }
