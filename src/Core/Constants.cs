@@ -16,7 +16,7 @@ namespace GalneTix.Core
             "piece_chest_private",
             "piece_chest_barrel",
             "piece_chest_warderobe",
-            "Cart"
+            CartPrefab
         };
 
         /// <summary>

@@ -114,7 +114,7 @@ namespace GalneTix.Core
 
             bool expandedCapacity = prefabName == WardrobePrefabName
                 ? GalneTixConfigurationSetup.EnableCustomWardrobeCapacity.Value
-                : prefabName == "Cart"
+                : prefabName == Constants.CartPrefab
                     ? GalneTixConfigurationSetup.EnableCustomCartCapacity.Value
                     : GalneTixConfigurationSetup.EnableCustomChestCapacity.Value;
             // Even when neither option is on, the scrollbar visibility still gets updated below,
