@@ -112,7 +112,7 @@ namespace GalneTix.Core
                 return;
             }
 
-            bool expandedCapacity = prefabName == WardrobePrefabName
+            bool customCapacity = prefabName == WardrobePrefabName
                 ? GalneTixConfigurationSetup.EnableCustomWardrobeCapacity.Value
                 : prefabName == Constants.CartPrefab
                     ? GalneTixConfigurationSetup.EnableCustomCartCapacity.Value
@@ -120,7 +120,7 @@ namespace GalneTix.Core
             // Even when neither option is on, the scrollbar visibility still gets updated below,
             // so turning removal off re-enables it.
             bool removeScrollbar = GalneTixConfigurationSetup.RemoveChestScrollBars.Value;
-            if (expandedCapacity || removeScrollbar)
+            if (customCapacity || removeScrollbar)
             {
                 ResizePanel(grid);
             }
@@ -240,16 +240,16 @@ namespace GalneTix.Core
             int columns = InventoryAccessor.GetWidth(inventory);
             // Room reserved on the right for a visible scrollbar. A 10-unit-wide bar reserves 16
             // units.
-            float passiveScrollbarWidth = GalneTixConfigurationSetup.RemoveChestScrollBars.Value
+            float reservedScrollbarWidth = GalneTixConfigurationSetup.RemoveChestScrollBars.Value
                 || _scrollbarRect == null
                     ? 0f
                     : _scrollbarRect.rect.width + ScrollbarGap;
-            float desiredHorizontalChrome = _originalPanelWidth - _originalViewportWidth;
+            float horizontalChrome = _originalPanelWidth - _originalViewportWidth;
             // Never narrower than the original panel. Example: 8 columns at 70 spacing with 40
             // chrome gives 560 + 40 + 20 + 16 = 636.
-            float gridWidth = Mathf.Max(
+            float desiredWidth = Mathf.Max(
                 _originalPanelWidth,
-                columns * elementSpace + desiredHorizontalChrome + 20f + passiveScrollbarWidth);
+                columns * elementSpace + horizontalChrome + 20f + reservedScrollbarWidth);
             // Read before resizing so the grid is rebuilt only when the width actually changed.
             float viewportWidthBeforeResize = _gridViewport.rect.width;
             float desiredViewportHeight = rows * elementSpace;
@@ -267,21 +267,21 @@ namespace GalneTix.Core
                 0f,
                 visualRoot.rect.width - _containerPanel.rect.width);
             RectTransform player = InventoryGuiAccessor.GetPlayer(_cachedGui);
-            float maximumBottom = 0f;
+            float maximumTop = 0f;
             // Without a parent or a player panel there is no fitting or repositioning. The scale
             // stays at the original and the position is left untouched.
-            bool hasFriendlyPlayerReference = panelParent != null && player != null;
+            bool hasPlayerPanel = panelParent != null && player != null;
             Vector3 fittedScale = _originalPanelScale;
             float maximumLeft = float.NegativeInfinity;
             float maximumRight = float.PositiveInfinity;
-            if (hasFriendlyPlayerReference)
+            if (hasPlayerPanel)
             {
-                float lowestFriendlyInventoryBottom = GetBottomInParent(player, panelParent);
+                float lowestPlayerInventoryBottom = GetBottomInParent(player, panelParent);
                 if (player.Find("Bkg") is RectTransform playerBackground
                     && playerBackground.gameObject.activeInHierarchy)
                 {
-                    lowestFriendlyInventoryBottom = Mathf.Min(
-                        lowestFriendlyInventoryBottom,
+                    lowestPlayerInventoryBottom = Mathf.Min(
+                        lowestPlayerInventoryBottom,
                         GetBottomInParent(playerBackground, panelParent));
                 }
 
@@ -300,15 +300,15 @@ namespace GalneTix.Core
 
                     if (visibleRoot != null)
                     {
-                        lowestFriendlyInventoryBottom = Mathf.Min(
-                            lowestFriendlyInventoryBottom,
+                        lowestPlayerInventoryBottom = Mathf.Min(
+                            lowestPlayerInventoryBottom,
                             GetBottomInParent(visibleRoot, panelParent));
                     }
                 }
 
                 // The lowest point among the player panel, its Bkg and the visible grid, less the
                 // gap. The panel's top edge is pinned here (see the corner used below).
-                maximumBottom = lowestFriendlyInventoryBottom - PanelGap;
+                maximumTop = lowestPlayerInventoryBottom - PanelGap;
                 Canvas sourceCanvas = _containerPanel.GetComponentInParent<Canvas>();
                 RectTransform targetCanvas = sourceCanvas != null ? sourceCanvas.rootCanvas.transform as RectTransform : null;
                 if (targetCanvas != null)
@@ -316,10 +316,10 @@ namespace GalneTix.Core
                     targetCanvas.GetWorldCorners(PanelCorners);
                     // The canvas bottom plus the gap is the lowest the panel may reach, since UI y
                     // grows upward.
-                    float topLimit = Mathf.Max(
+                    float minimumBottom = Mathf.Max(
                         panelParent.InverseTransformPoint(PanelCorners[0]).y,
                         panelParent.InverseTransformPoint(PanelCorners[3]).y) + PanelGap;
-                    float availableHeight = maximumBottom - topLimit;
+                    float availableHeight = maximumTop - minimumBottom;
                     maximumLeft = panelParent.InverseTransformPoint(PanelCorners[0]).x + PanelGap;
                     maximumRight = panelParent.InverseTransformPoint(PanelCorners[3]).x - PanelGap;
                     float availableWidth = maximumRight - maximumLeft;
@@ -328,18 +328,18 @@ namespace GalneTix.Core
                     float widthScale = Mathf.Min(
                         1f,
                         Mathf.Max(1f, availableWidth)
-                            / ((gridWidth + backgroundHorizontalChrome)
+                            / ((desiredWidth + backgroundHorizontalChrome)
                                 * Mathf.Max(0.001f, _originalPanelScale.x)));
 
                     // With no scrollbar every row has to be visible, so the scale shrinks until
                     // the full height fits.
                     if (GalneTixConfigurationSetup.RemoveChestScrollBars.Value)
                     {
-                        float preservedPadding = (desiredHeight + backgroundBottomChrome)
+                        float scaledPanelHeight = (desiredHeight + backgroundBottomChrome)
                             * Mathf.Max(0.001f, _originalPanelScale.y);
                         float heightScale = Mathf.Min(
                             widthScale,
-                            Mathf.Max(1f, availableHeight) / preservedPadding);
+                            Mathf.Max(1f, availableHeight) / scaledPanelHeight);
                         fittedScale = new Vector3(
                             _originalPanelScale.x * heightScale,
                             _originalPanelScale.y * heightScale,
@@ -367,15 +367,15 @@ namespace GalneTix.Core
             // Scale and size must be set before the corners are read below, because the world
             // corners depend on both.
             _containerPanel.localScale = fittedScale;
-            _containerPanel.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, gridWidth);
+            _containerPanel.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, desiredWidth);
             _containerPanel.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, desiredHeight);
-            if (hasFriendlyPlayerReference)
+            if (hasPlayerPanel)
             {
                 visualRoot.GetWorldCorners(PanelCorners);
-                // Corner 1 is top-left, so this moves the visual root's top edge to maximumBottom.
-                float visualBottom = panelParent.InverseTransformPoint(PanelCorners[1]).y;
+                // Corner 1 is top-left, so this moves the visual root's top edge to maximumTop.
+                float visualTop = panelParent.InverseTransformPoint(PanelCorners[1]).y;
                 Vector3 correctedPosition = _containerPanel.localPosition;
-                correctedPosition.y += maximumBottom - visualBottom;
+                correctedPosition.y += maximumTop - visualTop;
                 float visualLeft = panelParent.InverseTransformPoint(PanelCorners[0]).x;
                 float visualRight = panelParent.InverseTransformPoint(PanelCorners[3]).x;
                 // If the panel overflows the right edge, that correction wins and the left clamp
@@ -393,16 +393,16 @@ namespace GalneTix.Core
             }
             _gridViewport.SetSizeWithCurrentAnchors(
                 RectTransform.Axis.Horizontal,
-                gridWidth - desiredHorizontalChrome - passiveScrollbarWidth);
+                desiredWidth - horizontalChrome - reservedScrollbarWidth);
             // Shifted left by half the reserved width so the viewport stays centred on the width
             // left after the scrollbar.
             _gridViewport.anchoredPosition = new Vector2(
-                _originalViewportPosition.x - passiveScrollbarWidth * 0.5f,
+                _originalViewportPosition.x - reservedScrollbarWidth * 0.5f,
                 _originalViewportPosition.y);
             _gridViewport.SetSizeWithCurrentAnchors(
                 RectTransform.Axis.Vertical,
                 Mathf.Max(0f, desiredHeight - VerticalPadding));
-            UpdateButtonPositions(desiredHeight, gridWidth);
+            UpdateButtonPositions(desiredHeight, desiredWidth);
             PositionScrollbar();
 
             if (!Mathf.Approximately(
